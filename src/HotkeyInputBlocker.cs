@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine.InputSystem;
 
@@ -46,5 +47,29 @@ internal static partial class HotkeyInputBlocker
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Blocks the main key of every hotkey whose modifiers are all held; worked out once per frame,
+    /// as every button asks in the same frame.
+    /// </summary>
+    private static void UpdateBlockedKeys()
+    {
+        if (_blockedFrame == UnityEngine.Time.frameCount)
+        {
+            return;
+        }
+
+        _blockedFrame = UnityEngine.Time.frameCount;
+        Blocked.Clear();
+        foreach (var hotkey in SkeletonCommanderPlugin.Hotkeys)
+        {
+            var shortcut = hotkey.Value;
+            // A hotkey set to None blocks nothing.
+            if (shortcut.MainKey != UnityEngine.KeyCode.None && shortcut.Modifiers.All(ZInput.GetKey) && TryKeyCodeToKey(shortcut.MainKey, out var key))
+            {
+                Blocked.Add(key);
+            }
+        }
     }
 }

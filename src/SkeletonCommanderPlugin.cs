@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Splatform;
 using UnityEngine;
 
 namespace SkeletonCommander;
@@ -280,6 +279,13 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
             SkeletonCommands.List(Chat.instance, player);
             ChatHideTimer(Chat.instance) = 0f; // keep the result visible even when chat is closed
         }
+    }
+
+    /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
+    private static bool IsPressed(KeyboardShortcut shortcut)
+    {
+        // A shortcut with no main key is disabled.
+        return shortcut.MainKey != KeyCode.None && ZInput.GetKeyDown(shortcut.MainKey) && shortcut.Modifiers.All(ZInput.GetKey);
     }
 
     /// <summary>Moves an existing config file from the era before the GUID rename.</summary>
