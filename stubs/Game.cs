@@ -608,7 +608,7 @@ public class PlayerProfile
 
 public class ZInput
 {
-    public static ZInput? instance;
+    public static ZInput instance = null!;
 
     public class ButtonDef(InputAction buttonAction)
     {
@@ -621,8 +621,6 @@ public class ZInput
     private HashSet<Key> m_released = [];
 
     public void AddButton(string name, Key key) => m_buttons[name] = new ButtonDef(new InputAction([new KeyControl(key)]));
-
-    public IEnumerable<string> GetButtonNames() => m_buttons.Keys;
 
     public ButtonDef GetButtonDef(string name) => m_buttons.GetValueOrDefault(name)!;
 

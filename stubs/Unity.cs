@@ -27,8 +27,11 @@ public class Object
 
     public override int GetHashCode() => base.GetHashCode();
 
+    /// <summary>Like Unity, destroys the object once the current frame's updates are done.</summary>
+    public static void Destroy(Object obj) => Engine.Pending.Add(obj);
+
     /// <summary>Destroys at once; a GameObject takes its components and children with it.</summary>
-    public static void Destroy(Object obj)
+    public static void DestroyImmediate(Object obj)
     {
         if (IsNull(obj))
             return;
@@ -38,10 +41,10 @@ public class Object
         {
             case GameObject go:
                 foreach (Transform child in go.transform.children.ToList())
-                    Destroy(child.gameObject);
+                    DestroyImmediate(child.gameObject);
                 go.transform.SetParent(null, false);
                 foreach (Component component in go.Components.ToList())
-                    Destroy(component);
+                    DestroyImmediate(component);
                 break;
             case Component component:
                 component.gameObject.Components.Remove(component);
@@ -300,6 +303,7 @@ public static class Time
 public static class Engine
 {
     internal static readonly List<MonoBehaviour> Behaviours = [];
+    internal static readonly List<Object> Pending = [];
 
     public static void RunFrame(float deltaTime)
     {
@@ -310,13 +314,18 @@ public static class Engine
             if (behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy)
                 Call(behaviour, "Update");
         }
+
+        foreach (Object obj in Pending.ToList())
+            Object.DestroyImmediate(obj);
+        Pending.Clear();
     }
 
     /// <summary>Destroys every object still alive, as when the game closes.</summary>
     public static void DestroyAll()
     {
+        Pending.Clear();
         foreach (MonoBehaviour behaviour in Behaviours.ToList())
-            Object.Destroy(behaviour.gameObject);
+            Object.DestroyImmediate(behaviour.gameObject);
     }
 
     // Unity finds these messages by name, private or not, on the class or a base class.
