@@ -1,56 +1,62 @@
-using System;
 using System.IO;
-using SkeletonCommander;
-using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
-
-// The plugin keeps static state and Harmony patches are global, so tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SkeletonCommander.Tests;
 
-public class LoadTests : IDisposable
+public class LoadTests : HostTest
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("skeletoncommander").FullName;
-    private readonly string _oldFolder = Directory.GetCurrentDirectory();
-    private readonly StringWriter _output = new();
-    private readonly TextWriter _oldOutput = Console.Out;
-
-    public LoadTests()
+    [Fact]
+    public void LoadAppliesTheCfgClampedRegistersSkAndPatches()
     {
-        Directory.SetCurrentDirectory(_folder);
-        Console.SetOut(_output);
-    }
+        Cfg("[Hotkeys]\n# rebound\nFollow = E + LeftAlt\n\n[Summon]\nDismissBeyondDistance = 500\n");
 
-    public void Dispose()
-    {
-        Engine.DestroyAll();
-        Console.SetOut(_oldOutput);
-        Directory.SetCurrentDirectory(_oldFolder);
-        Directory.Delete(_folder, true);
+        string output = Run("type sk", "press LeftAlt+E");
+
+        Assert.Equal(120f, SkeletonCommanderPlugin.DismissBeyondDistance.Value);
+        Assert.Contains("[Console] Your skeletons: 0", output);
+        // The patched ZInput keeps the Use button on E from firing while the rebound hotkey runs.
+        Assert.Contains("[Center] Skeletons following you: 0", output);
+        Assert.DoesNotContain("button Use", output);
     }
 
     [Fact]
-    public void LoadBindsTheCfgRegistersSkAndPatches()
+    public void MigrationMovesOnlyTheFirstOldCfg()
     {
-        Directory.CreateDirectory("BepInEx/config");
-        File.WriteAllText($"BepInEx/config/{SkeletonCommanderPlugin.PluginGuid}.cfg",
-            "[Summon]\nDismissBeyondDistance = 500\n\n[HUD]\n# a comment\nStyle = Text\n");
-        var console = new GameObject("Console").AddComponent<Terminal>();
-        ZInput.instance = new ZInput();
-        ZInput.instance.AddButton("Hide", Key.H);
+        File.WriteAllText(CfgPath("bramerio.valheim.skeletoncommander"), "[Glow]\nEnabled = false\n");
+        File.WriteAllText(CfgPath("bramerio.valheim.skeletontracker"), "[HUD]\nShowCounter = false\n");
 
-        new GameObject("BepInEx").AddComponent<SkeletonCommanderPlugin>();
+        Run();
 
-        Assert.Equal(120f, SkeletonCommanderPlugin.DismissBeyondDistance.Value);
-        Assert.Equal(HudStyle.Text, SkeletonCommanderPlugin.Style.Value);
+        Assert.False(SkeletonCommanderPlugin.GlowEnabled.Value);
         Assert.True(SkeletonCommanderPlugin.ShowCounter.Value);
-        console.TryRunCommand("sk");
-        Assert.Contains("[Console] No player in the world.", _output.ToString());
-        // LeftAlt+H is the Dismiss hotkey, so the patched ZInput keeps H's button from firing.
-        ZInput.instance.SetHeldKeys([KeyCode.LeftAlt, KeyCode.H]);
-        Engine.RunFrame(0.1f);
-        Assert.False(ZInput.GetButtonDown("Hide"));
+        Assert.True(File.Exists(CfgPath(SkeletonCommanderPlugin.PluginGuid)));
+        Assert.False(File.Exists(CfgPath("bramerio.valheim.skeletoncommander")));
+        Assert.True(File.Exists(CfgPath("bramerio.valheim.skeletontracker")));
+    }
+
+    [Fact]
+    public void MigrationNeverOverwritesACurrentCfg()
+    {
+        Cfg("[HUD]\nShowTeam = false\n");
+        File.WriteAllText(CfgPath("bramerio.valheim.skeletoncommander"), "[Glow]\nEnabled = false\n");
+
+        Run();
+
+        Assert.False(SkeletonCommanderPlugin.ShowTeam.Value);
+        Assert.True(SkeletonCommanderPlugin.GlowEnabled.Value);
+        Assert.True(File.Exists(CfgPath("bramerio.valheim.skeletoncommander")));
+    }
+
+    [Fact]
+    public void UnloadRemovesPinsHudGlowsAndPatches()
+    {
+        Run("summon 2", "wait 1");
+
+        string output = Run("quit", "wait 0.1", "show", "press LeftAlt+F");
+
+        Assert.Contains("HUD:\nPins:\nSkeletons:\n", output);
+        Assert.Contains("no glow", output);
+        Assert.DoesNotContain("glow 66D9FF", output);
+        Assert.Contains("button GPower", output);
     }
 }
