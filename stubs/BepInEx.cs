@@ -45,9 +45,7 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource(string sourceName)
     {
-        public string SourceName { get; } = sourceName;
-
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{sourceName}] {data}");
     }
 }
 
@@ -184,7 +182,5 @@ namespace BepInEx.Configuration
                 return new KeyboardShortcut(KeyCode.None);
             }
         }
-
-        public override string ToString() => string.Join(" + ", Modifiers.Prepend(MainKey));
     }
 }

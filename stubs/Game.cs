@@ -297,24 +297,21 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name = "";
-        public PinType m_type;
         public Vector3 m_pos;
         public Sprite? m_icon;
-        public bool m_save;
-        public bool m_checked;
     }
 
     public readonly List<PinData> m_pins = [];
-    // Set when the pins must be drawn again; the map does so on its next frame.
+    // Set when the pins must be drawn again, which the map's drawing (not stood in for here) reads.
+#pragma warning disable CS0414
     private bool m_pinUpdateRequired;
+#pragma warning restore CS0414
 
     private void Awake() => instance = this;
 
-    private void Update() => m_pinUpdateRequired &= false;
-
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked, m_icon = new Sprite { name = "mapicon_" + type } };
+        var pin = new PinData { m_name = name, m_pos = pos, m_icon = new Sprite { name = "mapicon_" + type } };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;

@@ -251,8 +251,6 @@ public static class ColorUtility
 
     public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
 
-    public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Hex(color.a);
-
     /// <summary>Reads #RRGGBB or #RRGGBBAA.</summary>
     public static bool TryParseHtmlString(string text, out Color color)
     {
