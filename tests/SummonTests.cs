@@ -52,10 +52,10 @@ public class SummonTests : HostTest
         Assert.Contains("[Center] Maximum number of summons reached", Run("summon", "wait 0.1"));
         Assert.Equal(100f, Skeletons[0].GetHealth());
 
+        // Without DismissWeakest the oldest goes, though the other one is weaker.
         SkeletonCommanderPlugin.DismissWeakest.Value = false;
-        Run("summon", "wait 0.1");
-        Assert.Equal(2, Skeletons.Count);
-        Assert.DoesNotContain(Skeletons, s => s.GetHealth() < 100f);
+        Run("hit 3 50", "summon", "wait 0.1");
+        Assert.Equal([50f, 100f], Skeletons.Select(s => s.GetHealth()));
     }
 
     [Fact]
