@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Example;
-using UnityEngine;
 using BepInEx;
 using Xunit;
 
@@ -52,7 +51,6 @@ public abstract class HostTest : IDisposable
     public void Dispose()
     {
         _host?.Dispose();
-        Engine.DestroyAll();
         Console.SetOut(_oldOutput);
         Directory.SetCurrentDirectory(_oldFolder);
         Directory.Delete(_folder, true);
