@@ -208,8 +208,12 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
             DismissFarSkeletons(player, player.transform.position, _skeletons);
         }
 
-        // Skeletons beyond the summon limit are dismissed.
-        DismissOverLimit(player, _skeletons);
+        // Skeletons beyond the summon limit are dismissed. Far skeletons kept near other players
+        // don't count toward it while you are away; those it dismisses leave the list too.
+        bool IsCounted(Character skeleton) => IsNear(skeleton.transform.position, player.transform.position, DismissBeyondDistance.Value);
+        List<Character> counted = _skeletons.FindAll(IsCounted);
+        DismissOverLimit(player, counted);
+        _skeletons.RemoveAll(skeleton => IsCounted(skeleton) && !counted.Contains(skeleton));
 
         // Owned is rebuilt only after both dismiss steps, so dismissed skeletons are no longer
         // treated as owned.
@@ -446,7 +450,7 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
         }
     }
 
-    private static bool IsNear(Vector3 position, Vector3 center, float maxDistance)
+    internal static bool IsNear(Vector3 position, Vector3 center, float maxDistance)
     {
         // Both rules apply: within the configured distance and inside the simulated area; e.g. 80
         // m away but outside the active area counts as far.

@@ -56,6 +56,11 @@ public class SummonTests : HostTest
         SkeletonCommanderPlugin.DismissWeakest.Value = false;
         Run("hit 3 50", "summon", "wait 0.1");
         Assert.Equal([50f, 100f], Skeletons.Select(s => s.GetHealth()));
+
+        // Far skeletons kept near another player don't count until the player comes back.
+        Run("type sk stay", "peer 0 0", "walk 150 0", "wait 1", "summon 2", "wait 1");
+        Assert.Equal(4, Skeletons.Count);
+        Assert.Contains("[TopLeft] 2 skeletons over the summon limit - dismissed", Run("walk 0 0", "wait 1"));
     }
 
     [Fact]
