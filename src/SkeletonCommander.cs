@@ -87,10 +87,7 @@ namespace SkeletonCommander
 			if(player == null) return false;
 			var owned = new List<Character>();
 			SummonedSkeletons.FindOwned(player, owned);
-			// Far skeletons kept near other players don't count toward the limit while the
-			// player is away.
-			owned.RemoveAll(skeleton => !SkeletonCommanderPlugin.IsNear(skeleton.transform.position,
-				player.transform.position, SkeletonCommanderPlugin.DismissBeyondDistance.Value));
+			owned.RemoveAll(skeleton => !SkeletonCommanderPlugin.CountsTowardLimit(skeleton, player));
 			// The message is shown only when at least one skeleton was actually dismissed.
 			if(SummonedSkeletons.DismissExcess(owned, maxInstances) > 0 && Player.m_localPlayer != null)
 				Player.m_localPlayer.Message(MessageHud.MessageType.Center, __instance.m_maxSummonReached);

@@ -208,12 +208,10 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
             DismissFarSkeletons(player, player.transform.position, _skeletons);
         }
 
-        // Skeletons beyond the summon limit are dismissed. Far skeletons kept near other players
-        // don't count toward it while you are away; those it dismisses leave the list too.
-        bool IsCounted(Character skeleton) => IsNear(skeleton.transform.position, player.transform.position, DismissBeyondDistance.Value);
-        List<Character> counted = _skeletons.FindAll(IsCounted);
+        // Skeletons beyond the summon limit are dismissed; those it dismisses leave the list too.
+        List<Character> counted = _skeletons.FindAll(skeleton => CountsTowardLimit(skeleton, player));
         DismissOverLimit(player, counted);
-        _skeletons.RemoveAll(skeleton => IsCounted(skeleton) && !counted.Contains(skeleton));
+        _skeletons.RemoveAll(skeleton => CountsTowardLimit(skeleton, player) && !counted.Contains(skeleton));
 
         // Owned is rebuilt only after both dismiss steps, so dismissed skeletons are no longer
         // treated as owned.
@@ -450,12 +448,19 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
         }
     }
 
-    internal static bool IsNear(Vector3 position, Vector3 center, float maxDistance)
+    private static bool IsNear(Vector3 position, Vector3 center, float maxDistance)
     {
         // Both rules apply: within the configured distance and inside the simulated area; e.g. 80
         // m away but outside the active area counts as far.
         return SummonedSkeletons.HorizontalDistance(position, center) <= maxDistance && ZNetScene.InActiveArea(position, center);
     }
+
+    /// <summary>
+    /// Far skeletons kept near other players don't count toward the summon limit while the player
+    /// is away.
+    /// </summary>
+    internal static bool CountsTowardLimit(Character skeleton, Player player)
+        => IsNear(skeleton.transform.position, player.transform.position, DismissBeyondDistance.Value);
 
     private static void DismissOverLimit(Player player, List<Character> skeletons)
     {
