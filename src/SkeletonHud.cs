@@ -67,7 +67,7 @@ internal class SkeletonHud
             return null;
 
         var text = CreateText(name, hud.m_rootObject.transform, alignment, pivot, offset);
-        ((TMP_Text)text).transform.SetAsFirstSibling();
+        text.transform.SetAsFirstSibling();
         return text;
     }
 
