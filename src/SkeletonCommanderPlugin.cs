@@ -603,8 +603,8 @@ public partial class SkeletonCommanderPlugin : BaseUnityPlugin
         // call.
         if (_pinIcon == null && ObjectDB.instance != null)
         {
-            GameObject icon = ObjectDB.instance.GetItemPrefab(PinIconItem);
-            ItemDrop? drop = icon != null ? icon.GetComponent<ItemDrop>() : null;
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(PinIconItem);
+            ItemDrop? drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop != null)
             {
                 _pinIcon = drop.m_itemData.GetIcon();

@@ -46,7 +46,7 @@ internal class SkeletonFrames
 
         var width = fontSize * 22f;
         var padding = fontSize * 0.35f;
-        var healthHeight = fontSize * 1.45f;
+        var headerHeight = fontSize * 1.45f;
         var barHeight = fontSize * 1.2f;
         var shieldHeight = fontSize * 0.95f;
 
@@ -70,11 +70,11 @@ internal class SkeletonFrames
             frame.Header.text = d.Header;
             frame.Header.fontSize = fontSize * 1.05f;
             frame.Header.rectTransform.anchoredPosition = new Vector2(padding, -padding * 0.5f);
-            frame.Header.rectTransform.sizeDelta = new Vector2(width - padding * 2f, healthHeight);
+            frame.Header.rectTransform.sizeDelta = new Vector2(width - padding * 2f, headerHeight);
 
             // Bars stack below the header; a hidden bar adds no height, so a frame with neither
             // bar is just header plus padding.
-            var barTop = padding * 0.5f + healthHeight;
+            var barTop = padding * 0.5f + headerHeight;
             if (SetBar(frame.Health, d.ShowBar, d.Health, d.MaxHealth, d.BarColor,
                     $"{d.Health:0} / {d.MaxHealth:0}", barTop, width, padding, barHeight, fontSize * 0.9f))
                 barTop += barHeight + padding * 0.5f;
